@@ -101,9 +101,9 @@ namespace VSSrvInit
             string installAssistLogPath = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\DORVETRO\\DORVETROSpatialAudio", "LogPath", null);
             if (installAssistLogPath != null)
             {
-                if (!Directory.Exists(Path.GetDirectoryName(installAssistLogPath)))
+                if (!Directory.Exists(installAssistLogPath))
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(installAssistLogPath));
+                    Directory.CreateDirectory(installAssistLogPath);
                 }
 
                 installAssistLogPath = System.IO.Path.Combine(installAssistLogPath, "VSSrvInit.log");
