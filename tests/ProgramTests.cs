@@ -1,37 +1,30 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.ServiceProcess;
-using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using VSSrvInit;
 using Xunit;
 
-// One class: the tests share the stand-in's services folder and the registry, so they must not run in parallel.
+// One class, so that the tests, which share the stand-in's services folder and the registry, don't run in parallel.
 public class ProgramTests
 {
-    static readonly string Services = Path.Combine(Path.GetTempPath(), "services");
-
     static string Install(string name, string status)
     {
-        Directory.CreateDirectory(Services);
-        File.WriteAllText(Path.Combine(Services, name), status);
-        return Path.Combine(Services, name);
+        string file = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "services")).FullName, name);
+        File.WriteAllText(file, status);
+        return file;
     }
 
     static string Output(Action action)
     {
-        var writer = new StringWriter();
         var console = Console.Out;
+        var writer = new StringWriter();
         Console.SetOut(writer);
         try { action(); } finally { Console.SetOut(console); }
         return writer.ToString();
     }
 
-    static string NewFolder()
-    {
-        return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
-    }
+    static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 
     [Fact]
     public void MainRunFromStubsRegistersAndStartsVSSrv()
@@ -45,10 +38,7 @@ public class ProgramTests
         };
         start.EnvironmentVariables["TMPDIR"] = tmp;
         using (var p = Process.Start(start))
-        {
             Assert.Contains("The VSSrv service status is now set to Running.", p.StandardOutput.ReadToEnd());
-            p.WaitForExit();
-        }
         Assert.Equal("Running", File.ReadAllText(Path.Combine(tmp, "services", "VSSrv")));
     }
 
@@ -122,6 +112,6 @@ public class ProgramTests
         }
         string[] lines = File.ReadAllLines(Path.Combine(folder, "VSSrvInit.log"));
         Assert.Equal(2, lines.Length);
-        Assert.Matches(new Regex(@"^\d{8}-\d{6} first \?$"), lines[0]);
+        Assert.Matches(@"^\d{8}-\d{6} first \?$", lines[0]);
     }
 }
