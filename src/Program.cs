@@ -65,7 +65,7 @@ namespace VSSrvInit
         {
             try
             {
-                ServiceController sc = new ServiceController();
+                using ServiceController sc = new ServiceController();
                 sc.ServiceName = name;
 
                 LogMsg(String.Format("The {0} service status is currently set to {1}", name, sc.Status));
@@ -76,17 +76,15 @@ namespace VSSrvInit
                 {
                     LogMsg("Starting the " + name + " service...");
                     sc.Start();
-                    // Blocks with no timeout until the service reports Running; if it never does,
-                    // this call never returns.
-                    sc.WaitForStatus(ServiceControllerStatus.Running);
+                    sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
 
                     LogMsg(String.Format("The {0} service status is now set to {1}.", name, sc.Status));
                 }
             }
-            catch (InvalidOperationException ex)
+            catch (Exception ex) when (ex is InvalidOperationException || ex is System.ServiceProcess.TimeoutException)
             {
-                // Only InvalidOperationException is caught, which covers a service that is not
-                // installed or fails to start; other exceptions leave the program.
+                // Covers a service that is not installed, fails to start or doesn't reach Running
+                // in time; other exceptions leave the program.
                 LogMsg("Could not start the " + name + " service. \n\tex:" + ex.Message);
             }
         }

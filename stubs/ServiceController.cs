@@ -9,7 +9,9 @@ namespace System.ServiceProcess
 {
     public enum ServiceControllerStatus { Stopped = 1, StartPending, StopPending, Running, ContinuePending, PausePending, Paused }
 
-    public class ServiceController
+    public class TimeoutException : SystemException { public TimeoutException(string message) : base(message) { } }
+
+    public class ServiceController : IDisposable
     {
         static string Folder => Path.Combine(Path.GetTempPath(), "services");
 
@@ -34,11 +36,14 @@ namespace System.ServiceProcess
             File.WriteAllText(FilePath, ServiceControllerStatus.Running.ToString());
         }
 
-        public void WaitForStatus(ServiceControllerStatus desiredStatus)
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
-            while (Status != desiredStatus)
-                Thread.Sleep(250);
+            for (DateTime end = DateTime.Now + timeout; Status != desiredStatus; Thread.Sleep(250))
+                if (DateTime.Now > end)
+                    throw new TimeoutException("Time out has expired.");
         }
+
+        public void Dispose() { }
 
         public static ServiceController[] GetServices()
         {
