@@ -46,8 +46,6 @@ namespace VSSrvInit
 
             try
             {
-                new ServiceController();
-                    
                 // The name match ignores case. SingleOrDefault throws on more than one match,
                 // which the catch below logs before returning null.
                 service = ServiceController.GetServices().SingleOrDefault(x => x.ServiceName.ToLower() == name.ToLower());
